@@ -62,16 +62,16 @@ namespace GALREVAN.Identity._2FASMS
                 .Replace("$ctx.msg", appraw)
                 .Replace("$ctx.num", user.PhoneNumber);
 
+            var request = new HttpRequestMessage(_smsGatewaySetting.Method, url);
             if (_smsGatewaySetting.Headers != null)
             {
                 foreach (var header in _smsGatewaySetting.Headers)
                 {
                     var items = header.Split(":");
-                    _httpClient.DefaultRequestHeaders.Add(items[0], items[1]);
+                    request.Headers.Add(items[0], items[1]);
                 }
             }
 
-            var request = new HttpRequestMessage(_smsGatewaySetting.Method, url);
             if (!string.IsNullOrEmpty(_smsGatewaySetting.Payload))
             {
                 var content = new StringContent(_smsGatewaySetting.Payload
@@ -96,16 +96,16 @@ namespace GALREVAN.Identity._2FASMS
                 .Replace("$ctx.msg", appraw)
                 .Replace("$ctx.num", phoneNumber);
 
+            var request = new HttpRequestMessage(_smsGatewaySetting.Method, url);
             if (_smsGatewaySetting.Headers != null)
             {
                 foreach (var header in _smsGatewaySetting.Headers)
                 {
                     var items = header.Split(":");
-                    _httpClient.DefaultRequestHeaders.Add(items[0], items[1]);
+                    request.Headers.Add(items[0], items[1]);
                 }
             }
 
-            var request = new HttpRequestMessage(_smsGatewaySetting.Method, url);
             if (!string.IsNullOrEmpty(_smsGatewaySetting.Payload))
             {
                 var content = new StringContent(_smsGatewaySetting.Payload
