@@ -1,5 +1,7 @@
+using System;
 using System.Collections.Generic;
 using System.Net.Http;
+using System.Security.Cryptography;
 
 public class SMSGatewaySetting
 {
@@ -10,6 +12,8 @@ public class SMSGatewaySetting
     public string ResponseCode { get; set; } = "200";
     public string ContentTemplate { get; set; } = @"Chào buổi sáng, Xin chào sau đây là mã OTP của bạn $ctx.otp";
     public string TestPhoneNumber { get; set; } = "0900000000";
-    public string TestOtp { get; set; } = "<test-otp>";
+    public string TestOtp { get; set; }
+    // Keys a phone number's OTP with it; every process that checks codes needs the same value.
+    public string OtpSecret { get; set; } = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32));
     public string TestUserName { get; set; } = "000000000000";
 }

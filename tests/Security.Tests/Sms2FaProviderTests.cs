@@ -1,3 +1,4 @@
+using GALREVAN.Framework.OneTimePassword;
 using GALREVAN.Identity._2FASMS;
 using GALREVAN.Identity.DB.Entities;
 using System;
@@ -64,6 +65,9 @@ namespace Security.Tests
         {
             Assert.True(_provider.IsValid(Phone, _provider.GenerateOtp(Phone)));
             Assert.False(_provider.IsValid(Phone, "wrong"));
+            Assert.False(_provider.IsValid(Phone, TimeBasedOneTimePassword.GetOTP(Phone, 300)));
+            Assert.False(_provider.IsValid(_setting.TestPhoneNumber, _setting.TestOtp));
+            _setting.TestOtp = "123456";
             Assert.True(_provider.IsValid(_setting.TestPhoneNumber, _setting.TestOtp));
             Assert.False(_provider.IsValid(Phone, _setting.TestOtp));
         }
@@ -73,6 +77,8 @@ namespace Security.Tests
         {
             Assert.True(_provider.IsValid(_user, _provider.GenerateOtp(_user)));
             Assert.False(_provider.IsValid(_user, "wrong"));
+            Assert.False(_provider.IsValid(new IdmUser { UserName = _setting.TestUserName, TwoFactorSecret = "s" }, _setting.TestOtp));
+            _setting.TestOtp = "123456";
             Assert.True(_provider.IsValid(new IdmUser { UserName = _setting.TestUserName }, _setting.TestOtp));
             Assert.False(_provider.IsValid(_user, _setting.TestOtp));
         }
@@ -82,10 +88,10 @@ namespace Security.Tests
         {
             byte[] counter = BitConverter.GetBytes(DateTimeOffset.UtcNow.ToUnixTimeSeconds() / 300);
             Array.Reverse(counter);
-            byte[] hash = HMACSHA1.HashData(Encoding.UTF8.GetBytes(Phone), counter);
+            byte[] hash = HMACSHA1.HashData(Encoding.UTF8.GetBytes(_user.TwoFactorSecret), counter);
             int offset = hash[19] & 0xf;
             int code = (hash[offset] & 0x7f) << 24 | hash[offset + 1] << 16 | hash[offset + 2] << 8 | hash[offset + 3];
-            Assert.Equal((code % 1000000).ToString("D6"), _provider.GenerateOtp(Phone));
+            Assert.Equal((code % 1000000).ToString("D6"), _provider.GenerateOtp(_user));
         }
     }
 }

@@ -4,6 +4,8 @@ using GALREVAN.Identity.DB.Entities;
 using System;
 using System.Net.Http;
 using System.Text;
+using System.Text.Encodings.Web;
+using System.Text.Json;
 using System.Threading.Tasks;
 
 namespace GALREVAN.Identity._2FASMS
@@ -24,7 +26,7 @@ namespace GALREVAN.Identity._2FASMS
 
         public bool IsValid(IdmUser user, string otp)
         {
-            if (user.UserName == _smsGatewaySetting.TestUserName && otp == _smsGatewaySetting.TestOtp)
+            if (_smsGatewaySetting.TestOtp != null && user.UserName == _smsGatewaySetting.TestUserName && otp == _smsGatewaySetting.TestOtp)
             {
                 return true;
             }
@@ -33,11 +35,11 @@ namespace GALREVAN.Identity._2FASMS
 
         public bool IsValid(string phoneNumber, string otp)
         {
-            if (phoneNumber == _smsGatewaySetting.TestPhoneNumber && otp == _smsGatewaySetting.TestOtp)
+            if (_smsGatewaySetting.TestOtp != null && phoneNumber == _smsGatewaySetting.TestPhoneNumber && otp == _smsGatewaySetting.TestOtp)
             {
                 return true;
             }
-            return TimeBasedOneTimePassword.GetOTP(phoneNumber, Sms2FaProvider.TimeStep) == otp;
+            return TimeBasedOneTimePassword.GetOTP(_smsGatewaySetting.OtpSecret + phoneNumber, Sms2FaProvider.TimeStep) == otp;
         }
 
         public virtual string GenerateOtp(IdmUser user)
@@ -48,7 +50,7 @@ namespace GALREVAN.Identity._2FASMS
 
         public virtual string GenerateOtp(string phoneNumber)
         {
-            var otp = TimeBasedOneTimePassword.GetOTP(phoneNumber, Sms2FaProvider.TimeStep);
+            var otp = TimeBasedOneTimePassword.GetOTP(_smsGatewaySetting.OtpSecret + phoneNumber, Sms2FaProvider.TimeStep);
             return otp;
         }
 
@@ -67,7 +69,7 @@ namespace GALREVAN.Identity._2FASMS
             {
                 foreach (var header in _smsGatewaySetting.Headers)
                 {
-                    var items = header.Split(":");
+                    var items = header.Split(":", 2);
                     request.Headers.Add(items[0], items[1]);
                 }
             }
@@ -75,7 +77,7 @@ namespace GALREVAN.Identity._2FASMS
             if (!string.IsNullOrEmpty(_smsGatewaySetting.Payload))
             {
                 var content = new StringContent(_smsGatewaySetting.Payload
-                    .Replace("$ctx.msg", appraw)
+                    .Replace("$ctx.msg", JsonEncodedText.Encode(appraw, JavaScriptEncoder.UnsafeRelaxedJsonEscaping).ToString())
                     .Replace("$ctx.num", user.PhoneNumber), Encoding.UTF8, "application/json");
                 request.Content = content;
             }
@@ -84,6 +86,10 @@ namespace GALREVAN.Identity._2FASMS
             var responseBody = await response.Content.ReadAsStringAsync();
             Console.WriteLine($"Response status code: {response.StatusCode}");
             Console.WriteLine("Response body: " + responseBody);
+            if (((int)response.StatusCode).ToString() != _smsGatewaySetting.ResponseCode)
+            {
+                throw new HttpRequestException("SMS gateway answered " + response.StatusCode);
+            }
         }
 
         public virtual async Task SendOtpSms(string phoneNumber)
@@ -101,7 +107,7 @@ namespace GALREVAN.Identity._2FASMS
             {
                 foreach (var header in _smsGatewaySetting.Headers)
                 {
-                    var items = header.Split(":");
+                    var items = header.Split(":", 2);
                     request.Headers.Add(items[0], items[1]);
                 }
             }
@@ -109,7 +115,7 @@ namespace GALREVAN.Identity._2FASMS
             if (!string.IsNullOrEmpty(_smsGatewaySetting.Payload))
             {
                 var content = new StringContent(_smsGatewaySetting.Payload
-                    .Replace("$ctx.msg", appraw)
+                    .Replace("$ctx.msg", JsonEncodedText.Encode(appraw, JavaScriptEncoder.UnsafeRelaxedJsonEscaping).ToString())
                     .Replace("$ctx.num", phoneNumber), Encoding.UTF8, "application/json");
                 request.Content = content;
             }
@@ -118,6 +124,10 @@ namespace GALREVAN.Identity._2FASMS
             var responseBody = await response.Content.ReadAsStringAsync();
             Console.WriteLine($"Response status code: {response.StatusCode}");
             Console.WriteLine("Response body: " + responseBody);
+            if (((int)response.StatusCode).ToString() != _smsGatewaySetting.ResponseCode)
+            {
+                throw new HttpRequestException("SMS gateway answered " + response.StatusCode);
+            }
         }
     }
 }
