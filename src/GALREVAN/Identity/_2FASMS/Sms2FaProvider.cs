@@ -57,11 +57,11 @@ namespace GALREVAN.Identity._2FASMS
         public virtual async Task SendOtpSms(IdmUser user)
         {
             string otp = GenerateOtp(user);
-            string appraw = _smsGatewaySetting.ContentTemplate
+            string message = _smsGatewaySetting.ContentTemplate
                 .Replace("$ctx.otp", otp)
                 .Replace("$ctx.num", user.PhoneNumber);
             string url = _smsGatewaySetting.Url
-                .Replace("$ctx.msg", appraw)
+                .Replace("$ctx.msg", message)
                 .Replace("$ctx.num", user.PhoneNumber);
 
             var request = new HttpRequestMessage(_smsGatewaySetting.Method, url);
@@ -77,7 +77,7 @@ namespace GALREVAN.Identity._2FASMS
             if (!string.IsNullOrEmpty(_smsGatewaySetting.Payload))
             {
                 var content = new StringContent(_smsGatewaySetting.Payload
-                    .Replace("$ctx.msg", JsonEncodedText.Encode(appraw, JavaScriptEncoder.UnsafeRelaxedJsonEscaping).ToString())
+                    .Replace("$ctx.msg", JsonEncodedText.Encode(message, JavaScriptEncoder.UnsafeRelaxedJsonEscaping).ToString())
                     .Replace("$ctx.num", user.PhoneNumber), Encoding.UTF8, "application/json");
                 request.Content = content;
             }
@@ -95,11 +95,11 @@ namespace GALREVAN.Identity._2FASMS
         public virtual async Task SendOtpSms(string phoneNumber)
         {
             string otp = GenerateOtp(phoneNumber);
-            string appraw = _smsGatewaySetting.ContentTemplate
+            string message = _smsGatewaySetting.ContentTemplate
                 .Replace("$ctx.otp", otp)
                 .Replace("$ctx.num", phoneNumber);
             string url = _smsGatewaySetting.Url
-                .Replace("$ctx.msg", appraw)
+                .Replace("$ctx.msg", message)
                 .Replace("$ctx.num", phoneNumber);
 
             var request = new HttpRequestMessage(_smsGatewaySetting.Method, url);
@@ -115,7 +115,7 @@ namespace GALREVAN.Identity._2FASMS
             if (!string.IsNullOrEmpty(_smsGatewaySetting.Payload))
             {
                 var content = new StringContent(_smsGatewaySetting.Payload
-                    .Replace("$ctx.msg", JsonEncodedText.Encode(appraw, JavaScriptEncoder.UnsafeRelaxedJsonEscaping).ToString())
+                    .Replace("$ctx.msg", JsonEncodedText.Encode(message, JavaScriptEncoder.UnsafeRelaxedJsonEscaping).ToString())
                     .Replace("$ctx.num", phoneNumber), Encoding.UTF8, "application/json");
                 request.Content = content;
             }
